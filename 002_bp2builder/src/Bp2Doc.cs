@@ -120,7 +120,7 @@ namespace bp2builder
 		#region Other
 		// do not show message box, use this printer instead
 		private bp2builder.InterOp.Bp2Printer _errorPrinter	= null;
-		private bp2builder.InterOp.Bp2Printer ErrorPrinter
+		public bp2builder.InterOp.Bp2Printer ErrorPrinter
 		{
 			get
 			{
