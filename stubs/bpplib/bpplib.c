@@ -242,13 +242,13 @@ static int compile(VM *vm, const char *src, const char *file, int showInfo, int 
 			break;
 		}
 		else if (c == '}' && --depth == 0)
-			c = '\n', number--;
+			c = 0; /* the function ends: its last line is kept as at a line's end */
 		else if (c == ';' && depth == 0)
 		{
 			head.length = 0, head.text[0] = 0;
 			continue;
 		}
-		if (c == '\n')
+		if (c == '\n' || c == 0)
 		{
 			char *text = trimmed(line.text, line.length);
 			if (f != NULL && *text)
@@ -258,9 +258,9 @@ static int compile(VM *vm, const char *src, const char *file, int showInfo, int 
 			line.length = 0, line.text[0] = 0;
 			if (depth == 0)
 				f = NULL, append(&head, " ", 1);
-			number++;
-			if (quote)
-				quote = 0;
+			if (c == '\n')
+				number++;
+			quote = 0;
 		}
 		else
 			append(depth ? &line : &head, &c, 1);
