@@ -1,0 +1,66 @@
+using System.Linq;
+using System.Windows.Forms;
+using bp2ide;
+using Xunit;
+
+namespace bp2.Tests
+{
+	public class FormTests
+	{
+		/// <summary>
+		/// Every control has a size and, but for the pages of a tab control, lies apart from its
+		/// siblings; labels, buttons, check boxes and pages have a text.
+		/// </summary>
+		private static void AssertLaidOut(Control parent)
+		{
+			foreach (Control a in parent.Controls)
+			{
+				Assert.True(a.Width > 0 && a.Height > 0, a.Name);
+				if (a is Label || a is ButtonBase || a is TabPage)
+					Assert.NotEqual("", a.Text);
+				if (!(parent is TabControl))
+					foreach (Control b in parent.Controls)
+						Assert.True(a == b || !a.Bounds.IntersectsWith(b.Bounds), a.Name + " / " + b.Name);
+				AssertLaidOut(a);
+			}
+		}
+
+		[Fact]
+		public void TheFormsOpenWithTheirResources()
+		{
+			using (AboutBox about = new AboutBox())
+			using (ProjectSettingsDialog settings = new ProjectSettingsDialog())
+			using (EditorTabPage page = new EditorTabPage())
+			{
+				about.Show();
+				Assert.Equal("About bp2ide", about.Text);
+				Assert.StartsWith("bp2ide\r\n", about.Controls.Find("textBox1", true)[0].Text);
+				Assert.Contains("example.org", about.Controls.Find("linkLabel1", true)[0].Text);
+				AssertLaidOut(about);
+				settings.Show();
+				Assert.Equal("Project Settings", settings.Text);
+				Assert.True(((TextBox)settings.Controls.Find("defineList", true)[0]).Multiline);
+				AssertLaidOut(settings);
+				ContextMenu menu = (ContextMenu)Private.Get(page, "editorMenu");
+				Assert.Equal("Redo Undo - Cut Copy Paste - Select All - Close", string.Join(" ", new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 }.Select(i => menu.MenuItems[i].Text)));
+				Assert.Equal(DockStyle.Fill, page.Editor.Dock);
+			}
+		}
+
+		[Fact]
+		public void TheSettingsDialogRefusesAnEmptyProjectName()
+		{
+			using (ProjectSettingsDialog settings = new ProjectSettingsDialog())
+			{
+				settings.Show();
+				Control ok = settings.Controls.Find("btnOk", true)[0];
+				settings.ProjectName = "";
+				settings.ValidateChildren();
+				Assert.False(ok.Enabled);
+				settings.ProjectName = "demo";
+				settings.ValidateChildren();
+				Assert.True(ok.Enabled);
+			}
+		}
+	}
+}
