@@ -71,9 +71,11 @@ namespace bp2.Tests
 				ClickMargin(editor, 40, 3);
 				Assert.Equal(new object[] { 2 }, doc.Breakpoints.ToArray());
 				Assert.False(editor.HasMarker(3, 1));
+				ClickMargin(editor, 40, 0);
+				Assert.True(editor.HasMarker(0, 1));
 				ClickMargin(editor, 5, 2);
 				Assert.False(editor.HasMarker(2, 1));
-				Assert.Equal(new object[] { 2 }, doc.Breakpoints.ToArray());
+				Assert.Equal(new object[] { 2, 1 }, doc.Breakpoints.ToArray());
 			}
 		}
 

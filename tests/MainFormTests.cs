@@ -98,8 +98,7 @@ namespace bp2.Tests
 				using (Every(() => form.outputBox.Text.EndsWith("Name? ") && Type(form.outputBox, "Ada")))
 					Assert.True(form.RunProject());
 				Assert.Contains("Name? Ada", form.outputBox.Text);
-				Assert.Contains("Hi Ada", form.outputBox.Text);
-				Assert.Contains("main returned 5.", form.outputBox.Text);
+				Assert.Contains("Hi Ada\r\nmain returned 5.", form.outputBox.Text);
 				Assert.Contains(dir.Path + "/s0.bpp(3): print(\"Hi \"", form.debugBox.Text);
 				Assert.Equal("s0.bpp", page.Text);
 				Assert.Contains("Hi ", File.ReadAllText(dir.Path + "/s0.bpp"));

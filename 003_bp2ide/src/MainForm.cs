@@ -386,6 +386,7 @@ namespace bp2ide
 			// MainForm
 			// 
 			this.ClientSize = new System.Drawing.Size(800, 600);
+			this.KeyPreview = true;
 			this.Controls.Add(this.editorTabs);
 			this.Controls.Add(this.splitter);
 			this.Controls.Add(this.outputTabs);
@@ -677,6 +678,21 @@ namespace bp2ide
 			updateMenus();
 			statusBar.Text = "";
 			return !_stopRequested;
+		}
+
+		/// <summary>
+		/// A run pumps events with Application.DoEvents, which under Mono gives no key to the
+		/// menu, so the Debug menu's shortcuts are taken here while a run goes on.
+		/// </summary>
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			foreach (MenuItem item in debugMenu.MenuItems)
+				if (_running && item.Enabled && (Keys)item.Shortcut == e.KeyData)
+				{
+					item.PerformClick();
+					e.Handled = true;
+				}
+			base.OnKeyDown(e);
 		}
 
 		protected override void OnClosed(EventArgs e)

@@ -21,7 +21,7 @@ namespace bp2ide {
 			if (_textBox.Text.Length + txt.Length > _textBox.MaxLength) {
 				_textBox.Text = _textBox.Text.Substring(2*txt.Length);
 			}
-			_textBox.AppendText(txt.Replace("\n", "\r\n"));
+			_textBox.AppendText(txt.Replace("\r\n", "\n").Replace("\n", "\r\n"));
 			_textBox.ScrollToCaret();
 			if (_textBox.Parent.Parent is TabControl tabControl) {
 				tabControl.SelectedTab = _textBox.Parent as TabPage;

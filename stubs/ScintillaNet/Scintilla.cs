@@ -177,7 +177,7 @@ namespace ScintillaNet
 
 		internal int LineCount
 		{
-			get { return _textBox.GetLineFromCharIndex(_textBox.TextLength) + 1; }
+			get { return lineOf(_textBox.TextLength) + 1; }
 		}
 
 		internal bool SetMarker(int line, int number, bool onOff)
@@ -205,16 +205,31 @@ namespace ScintillaNet
 		#endregion internal parts
 
 		#region private parts
+		// Lines are counted in the text itself: Mono's TextBox numbers them from 1 in
+		// GetLineFromCharIndex and fails on the start of an empty last line.
+		private int lineOf(int charIndex)
+		{
+			string text = _textBox.Text;
+			int line = 0;
+			for (int i = text.IndexOf('\n'); i >= 0 && i < charIndex; i = text.IndexOf('\n', i + 1))
+				line++;
+			return line;
+		}
+
 		private int FirstVisibleLine
 		{
-			get { return _textBox.GetLineFromCharIndex(_textBox.GetCharIndexFromPosition(new Point(1, 1))); }
+			get { return lineOf(_textBox.GetCharIndexFromPosition(new Point(1, 1))); }
 		}
 
 		private int LineTop(int firstLine)
 		{
-			if (_textBox.TextLength == 0)
+			string text = _textBox.Text;
+			int start = 0;
+			for (int line = 0; line < firstLine; line++)
+				start = text.IndexOf('\n', start) + 1;
+			if (start >= text.Length)
 				return 1;
-			return _textBox.GetPositionFromCharIndex(_textBox.GetFirstCharIndexFromLine(firstLine)).Y;
+			return _textBox.GetPositionFromCharIndex(start).Y;
 		}
 
 		private void textBox_TextChanged(object sender, EventArgs e)
@@ -272,7 +287,7 @@ namespace ScintillaNet
 			if (margin == null || !margin.IsClickable)
 				return;
 			int first = FirstVisibleLine;
-			int line = first + (e.Y - LineTop(first)) / _textBox.Font.Height;
+			int line = first + (int)Math.Floor((e.Y - LineTop(first)) / (double)_textBox.Font.Height);
 			if (line < 0 || line >= LineCount)
 				return;
 			if (margin.AutoToggleMarkerNumber >= 0)
