@@ -33,7 +33,7 @@ namespace bp2.Tests
 		private static void ClickMargin(Scintilla editor, int x, int line)
 		{
 			int height = editor.TextBox.Font.Height;
-			int y = editor.TextBox.GetPositionFromCharIndex(0).Y + line * height + height / 2;
+			int y = 1 + line * height + height / 2;
 			Private.Call(editor.Controls[1], typeof(Control), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
 		}
 

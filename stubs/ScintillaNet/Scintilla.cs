@@ -33,7 +33,7 @@ namespace ScintillaNet
 		private TextBox _textBox;
 		private Panel _marginStrip;
 		private Timer _scrollWatch;
-		private int _shownFirstLine = -1;
+		private int _shownOffset = -1;
 		private bool _modified;
 		private bool _restoring;
 		private string _lastText = "";
@@ -177,7 +177,7 @@ namespace ScintillaNet
 
 		internal int LineCount
 		{
-			get { return lineOf(_textBox.TextLength) + 1; }
+			get { return _textBox.Text.Split('\n').Length; }
 		}
 
 		internal bool SetMarker(int line, int number, bool onOff)
@@ -205,31 +205,14 @@ namespace ScintillaNet
 		#endregion internal parts
 
 		#region private parts
-		// Lines are counted in the text itself: Mono's TextBox numbers them from 1 in
-		// GetLineFromCharIndex and fails on the start of an empty last line.
-		private int lineOf(int charIndex)
+		/// <summary>
+		/// How far the text is scrolled down, in pixels. Mono's TextBox adds that offset to
+		/// GetPositionFromCharIndex where Windows takes it off, so it is the distance of the first
+		/// character from its place in an unscrolled box, at y 1.
+		/// </summary>
+		private int ScrollOffset
 		{
-			string text = _textBox.Text;
-			int line = 0;
-			for (int i = text.IndexOf('\n'); i >= 0 && i < charIndex; i = text.IndexOf('\n', i + 1))
-				line++;
-			return line;
-		}
-
-		private int FirstVisibleLine
-		{
-			get { return lineOf(_textBox.GetCharIndexFromPosition(new Point(1, 1))); }
-		}
-
-		private int LineTop(int firstLine)
-		{
-			string text = _textBox.Text;
-			int start = 0;
-			for (int line = 0; line < firstLine; line++)
-				start = text.IndexOf('\n', start) + 1;
-			if (start >= text.Length)
-				return 1;
-			return _textBox.GetPositionFromCharIndex(start).Y;
+			get { return _textBox.TextLength == 0 ? 0 : Math.Abs(_textBox.GetPositionFromCharIndex(0).Y - 1); }
 		}
 
 		private void textBox_TextChanged(object sender, EventArgs e)
@@ -247,27 +230,25 @@ namespace ScintillaNet
 
 		private void textBox_MouseDown(object sender, MouseEventArgs e)
 		{
-			OnMouseDown(e);
+			OnMouseDown(new MouseEventArgs(e.Button, e.Clicks, e.X + _textBox.Left, e.Y + _textBox.Top, e.Delta));
 		}
 
 		private void scrollWatch_Tick(object sender, EventArgs e)
 		{
 			if (!IsHandleCreated || !Visible)
 				return;
-			int first = FirstVisibleLine;
-			if (first != _shownFirstLine)
+			if (ScrollOffset != _shownOffset)
 				_marginStrip.Invalidate();
 		}
 
 		private void marginStrip_Paint(object sender, PaintEventArgs e)
 		{
-			int first = _shownFirstLine = FirstVisibleLine;
-			int top = LineTop(first);
+			int offset = _shownOffset = ScrollOffset;
 			int height = _textBox.Font.Height;
 			int markerLeft = Margins.Margin0.Width;
-			for (int line = first, count = LineCount; line < count; line++)
+			for (int line = offset / height, count = LineCount; line < count; line++)
 			{
-				int y = top + (line - first) * height;
+				int y = 1 + line * height - offset;
 				if (y > _marginStrip.Height)
 					break;
 				if (Margins.Margin0.Width > 0)
@@ -286,9 +267,8 @@ namespace ScintillaNet
 			Margin margin = Margins.At(e.X);
 			if (margin == null || !margin.IsClickable)
 				return;
-			int first = FirstVisibleLine;
-			int line = first + (int)Math.Floor((e.Y - LineTop(first)) / (double)_textBox.Font.Height);
-			if (line < 0 || line >= LineCount)
+			int line = (e.Y - 1 + ScrollOffset) / _textBox.Font.Height;
+			if (line >= LineCount)
 				return;
 			if (margin.AutoToggleMarkerNumber >= 0)
 				SetMarker(line, margin.AutoToggleMarkerNumber, !HasMarker(line, margin.AutoToggleMarkerNumber));
