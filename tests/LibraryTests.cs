@@ -39,8 +39,8 @@ namespace bp2.Tests
 		{
 			using (TempDir dir = new TempDir())
 			{
-				string module = dir.Write("lib/x.mod", "");
-				string file = dir.Write("demo.bpj", Settings + "IncludeDirs=inc\nCreateDebugInfo=True\n[Defines]\nGREETING=hi\n[Sources]\nsrc/a.bpp\n[Modules]\n" + module + "\n");
+				string module = dir.Write("lib/x y.mod", "");
+				string file = dir.Write("demo.bpj", Settings + "IncludeDirs=inc\nCreateDebugInfo=True\n[Defines]\nGREETING=hi\n[Sources]\nsrc dir/a.bpp\n[Modules]\n" + module + "\n");
 				Bp2Project project = Load(file, null);
 				Assert.False(project.Changed);
 				Assert.Equal("demo", project.Name);
@@ -48,7 +48,7 @@ namespace bp2.Tests
 				Assert.True(project.BuildModule && project.CreateDebugInfo);
 				Assert.Equal("inc", project.IncDirs);
 				Assert.Equal("GREETING=hi\r\n", project.Defines);
-				Assert.Equal(dir.Path + "/src/a.bpp", ((Bp2SourceDoc)project.Sources[0]).Location);
+				Assert.Equal(dir.Path + "/src dir/a.bpp", ((Bp2SourceDoc)project.Sources[0]).Location);
 				Assert.Same(project, ((Bp2SourceDoc)project.Sources[0]).OwnerProject);
 				Assert.Equal(Bp2Doc.DocTypes.Module, ((Bp2Doc)project.Modules[0]).DocType);
 
@@ -56,7 +56,7 @@ namespace bp2.Tests
 				Assert.True(project.Save());
 				string saved = File.ReadAllText(file);
 				Assert.Contains("Name=renamed\r\nOutDir=out\r\n", saved);
-				Assert.Contains("[Sources]\r\nsrc/a.bpp\r\n[Modules]\r\nlib/x.mod\r\n", saved);
+				Assert.Contains("[Sources]\r\nsrc dir/a.bpp\r\n[Modules]\r\nlib/x y.mod\r\n", saved);
 				Assert.Equal("renamed", Load(file, null).Name);
 			}
 		}

@@ -134,7 +134,7 @@ namespace bp2builder
 			{
 				Uri absPath = new Uri(filePath.Replace('\\', '/'));
 				Uri relPath = new Uri(LocPath);
-				return relPath.MakeRelativeUri(absPath).ToString();
+				return Uri.UnescapeDataString(relPath.MakeRelativeUri(absPath).ToString());
 			}
 			catch (Exception)
 			{
@@ -171,7 +171,7 @@ namespace bp2builder
 			try
 			{
 				Uri relpath = new Uri(Path.Combine(LocPath, fpath));
-				return Path.GetFullPath( relpath.AbsolutePath );
+				return Path.GetFullPath( Uri.UnescapeDataString(relpath.AbsolutePath) );
 			}
 			catch (System.Exception )
 			{
