@@ -106,22 +106,25 @@ namespace bp2.Tests
 		}
 
 		[Fact]
-		public void ABreakpointStopsTheRunUntilContinueAndStopEndsIt()
+		public void ABreakpointStopsTheRunUntilContinueAndBreakStopsItAtTheNextLine()
 		{
 			using (TempDir dir = new TempDir())
-			using (MainForm form = Open(dir, "CreateDebugInfo=True\n", "other() {\n}\n", "main() {\n\tprint(\"one \");\n\tprint(\"two \");\n}\n"))
+			using (MainForm form = Open(dir, "CreateDebugInfo=True\n", "other() {\n}\n", "main() {\n\tprint(\"one \");\n\tprint(\"two \");\n\tprint(\"three \");\n}\n"))
 			{
 				((EditorTabPage)form.editorTabs.TabPages[1]).SourceDoc.ToggleBreakpoint(3);
 				form.editorTabs.SelectedIndex = 0;
-				string seen = null;
-				using (Every(() => form.continueItem.Enabled && (seen = form.statusBar.Text + "|" + form.editorTabs.SelectedIndex + "|" + form.outputBox.Text.Substring(form.outputBox.Text.IndexOf("done"))) != null && form.continueItem.PerformClickReturn()))
+				string seen = "";
+				Func<bool> stopped = () => form.continueItem.Enabled && (seen += form.statusBar.Text + "|" + form.editorTabs.SelectedIndex + "|" + form.outputBox.Text.Substring(form.outputBox.Text.LastIndexOf('\n') + 1) + "|") != null;
+				using (Every(() => stopped() && form.continueItem.PerformClickReturn()))
 					Assert.True(form.RunProject());
-				Assert.Equal("Stopped at " + dir.Path + "/s1.bpp(3)|1|done.\r\none ", seen);
-				Assert.EndsWith("one two main returned 0.\n", form.outputBox.Text);
+				Assert.Equal("Stopped at " + dir.Path + "/s1.bpp(3)|1|one |", seen);
+				Assert.EndsWith("one two three main returned 0.\n", form.outputBox.Text);
 
-				using (Every(() => form.stopItem.Enabled && form.stopItem.PerformClickReturn()))
+				seen = "";
+				using (Every(() => stopped() && (seen.Contains("(4)") ? form.stopItem.PerformClickReturn() : !(form.breakItem.PerformClickReturn() && form.continueItem.PerformClickReturn()))))
 					Assert.False(form.RunProject());
-				Assert.EndsWith("The run ended without a result.\n", form.outputBox.Text);
+				Assert.EndsWith("(4)|1|one two |", seen);
+				Assert.EndsWith("\none two The run ended without a result.\n", form.outputBox.Text);
 				Assert.False(form.stopItem.Enabled);
 			}
 		}
