@@ -95,7 +95,7 @@ namespace bp2.Tests
 			{
 				EditorTabPage page = (EditorTabPage)form.editorTabs.TabPages[0];
 				page.Editor.Text = Main.Replace("Hello ", "Hi ");
-				using (Every(() => form.outputBox.Text.EndsWith("Name? ") && Type(form.outputBox, "Ada")))
+				using (Every(() => !form.outputBox.ReadOnly && Type(form.outputBox, "Ada")))
 					Assert.True(form.RunProject());
 				Assert.Contains("Name? Ada", form.outputBox.Text);
 				Assert.Contains("Hi Ada\r\nmain returned 5.", form.outputBox.Text);
