@@ -65,13 +65,14 @@ namespace bp2.Tests
 		public void BuildPrintsItsMessagesInOutputAndWritesTheModule()
 		{
 			using (TempDir dir = new TempDir())
-			using (MainForm form = Open(dir, "OutDir=out\nDestFile=p.mod\nBuildModule=True\nShowCode=True\n", Main))
+			using (MainForm form = Open(dir, "OutDir=out\nDestFile=p.mod\nBuildModule=True\nShowCode=True\nLibDirs=/lib\n", Main))
 			{
 				Assert.True(form.BuildProject());
 				Assert.Contains("Compile " + dir.Path + "/s0.bpp.\r\nBuild done.", form.outputBox.Text);
 				Assert.Contains("main    4  return 5;", form.debugBox.Text);
 				Assert.True(File.Exists(dir.Path + "/out/p.mod"));
 				Assert.False(form.Project.NeedsBuild);
+				Assert.Equal("/lib", bp2builder.InterOp.Bp2VM.getEnv("LIB"));
 			}
 		}
 
@@ -194,7 +195,7 @@ namespace bp2.Tests
 			using (MainForm form = new MainForm())
 			{
 				form.Show();
-				Assert.NotNull(form.Icon);
+				Assert.Equal(bp2ide.Properties.Resources.AppIcon.ToBitmap().GetPixel(8, 8), form.Icon.ToBitmap().GetPixel(8, 8));
 				form.buildItem.PerformSelect();
 				Assert.Equal("Compiles the sources and writes the module", form.statusBar.Text);
 				form.fileMenu.PerformSelect();
