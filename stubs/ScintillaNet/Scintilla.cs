@@ -112,7 +112,7 @@ namespace ScintillaNet
 			{
 				_undoTexts.Clear();
 				_redoTexts.Clear();
-				restoreText(value == null ? "" : value);
+				RestoreText(value == null ? "" : value);
 			}
 		}
 
@@ -161,7 +161,7 @@ namespace ScintillaNet
 			get { return _redoTexts; }
 		}
 
-		internal void restoreText(string text)
+		internal void RestoreText(string text)
 		{
 			_restoring = true;
 			_textBox.Text = text;

@@ -130,7 +130,7 @@ namespace ScintillaNet
 			if (!CanUndo)
 				return;
 			_owner.RedoTexts.Push(_owner.Text);
-			_owner.restoreText(_owner.UndoTexts.Pop());
+			_owner.RestoreText(_owner.UndoTexts.Pop());
 		}
 
 		public void Redo()
@@ -138,7 +138,7 @@ namespace ScintillaNet
 			if (!CanRedo)
 				return;
 			_owner.UndoTexts.Push(_owner.Text);
-			_owner.restoreText(_owner.RedoTexts.Pop());
+			_owner.RestoreText(_owner.RedoTexts.Pop());
 		}
 	}
 
