@@ -424,23 +424,15 @@ namespace bp2ide
 		{
 			if (!closeSources())
 				return false;
-			_project = new Bp2Project();
-			_project.ErrorPrinter = _errorPrinter;
-			_project.Location = fileName;
+			_project = createProject(fileName);
 			_project.Name = Path.GetFileNameWithoutExtension(fileName);
-			_project.Sources = new ArrayList();
-			_project.Modules = new ArrayList();
 			projectChanged();
 			return true;
 		}
 
 		public bool OpenProject(string fileName)
 		{
-			Bp2Project project = new Bp2Project();
-			project.ErrorPrinter = _errorPrinter;
-			project.Location = fileName;
-			project.Sources = new ArrayList();
-			project.Modules = new ArrayList();
+			Bp2Project project = createProject(fileName);
 			if (!project.Load() || !closeSources())
 				return false;
 			_project = project;
@@ -584,6 +576,19 @@ namespace bp2ide
 		#endregion project work
 
 		#region private parts
+		/// <summary>
+		/// A project at fileName that reports to the Errors box, with empty lists, as Load needs.
+		/// </summary>
+		private Bp2Project createProject(string fileName)
+		{
+			Bp2Project project = new Bp2Project();
+			project.ErrorPrinter = _errorPrinter;
+			project.Location = fileName;
+			project.Sources = new ArrayList();
+			project.Modules = new ArrayList();
+			return project;
+		}
+
 		private void projectChanged()
 		{
 			Text = "bp2ide - " + _project.Name;
