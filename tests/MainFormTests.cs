@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Forms;
 using bp2builder;
 using bp2ide;
+using ScintillaNet;
 using Xunit;
 
 namespace bp2.Tests
@@ -53,6 +54,7 @@ namespace bp2.Tests
 				Assert.Equal("bp2ide - demo", form.Text);
 				Assert.Equal(2, form.editorTabs.TabPages.Count);
 				Assert.Equal("s1.bpp", form.editorTabs.TabPages[1].Text);
+				Assert.Equal(form.editorTabs.TabPages[1].ClientSize.Height, ((Scintilla)((EditorTabPage)form.editorTabs.TabPages[1]).Editor).TextBox.Height);
 				Assert.Equal(Main.Replace("\n", "\r\n"), ((EditorTabPage)form.editorTabs.TabPages[0]).Editor.Text);
 				Assert.True(form.buildItem.Enabled);
 				Assert.False(form.OpenProject(dir.Write("bad.bpj", "no project")));

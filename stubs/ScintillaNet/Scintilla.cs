@@ -89,6 +89,16 @@ namespace ScintillaNet
 			base.Dispose(disposing);
 		}
 
+		/// <summary>
+		/// Mono lays out only the visible children, so the text box of an editor sized while hidden is
+		/// laid out when the editor is shown.
+		/// </summary>
+		protected override void OnVisibleChanged(EventArgs e)
+		{
+			PerformLayout();
+			base.OnVisibleChanged(e);
+		}
+
 		#region public parts
 		public AutoCompleteSettings AutoComplete { get; private set; }
 		public CaretSettings Caret { get; private set; }
