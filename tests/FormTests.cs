@@ -1,4 +1,8 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using bp2ide;
 using Xunit;
@@ -44,6 +48,33 @@ namespace bp2.Tests
 				ContextMenu menu = (ContextMenu)Private.Get(page, "editorMenu");
 				Assert.Equal("Redo Undo - Cut Copy Paste - Select All - Close", string.Join(" ", new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 }.Select(i => menu.MenuItems[i].Text)));
 				Assert.Equal(DockStyle.Fill, page.Editor.Dock);
+			}
+		}
+
+		[Fact]
+		public void TheAboutBoxsLinkIsOpenedWithXdgOpen()
+		{
+			string path = Environment.GetEnvironmentVariable("PATH");
+			using (TempDir dir = new TempDir())
+			using (AboutBox about = new AboutBox())
+			{
+				string seen = dir.Path + "/seen";
+				File.WriteAllText(dir.Path + "/xdg-open", "#!/bin/sh\necho \"$1\" > " + seen + ".part && mv " + seen + ".part " + seen + "\n");
+				Process.Start("chmod", "+x " + dir.Path + "/xdg-open").WaitForExit();
+				Environment.SetEnvironmentVariable("PATH", dir.Path + ":" + path);
+				try
+				{
+					about.Show();
+					LinkLabel link = (LinkLabel)about.Controls.Find("linkLabel1", true)[0];
+					Private.Call(link, typeof(LinkLabel), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(link.Links[0]));
+					for (int i = 0; i < 200 && !File.Exists(seen); i++)
+						Thread.Sleep(50);
+					Assert.Equal(link.Text + "\n", File.ReadAllText(seen));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("PATH", path);
+				}
 			}
 		}
 

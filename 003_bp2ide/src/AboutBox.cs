@@ -89,9 +89,12 @@ namespace bp2ide {
 		}
 
       private void linkLabel1_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e) {
-        // Process.Start passes the label text to the shell, so whatever the resources put in that
-        // text is what gets opened.
-        System.Diagnostics.Process.Start(linkLabel1.Text);
+        // The label text is opened with the desktop's opener: xdg-open where the IDE runs on Unix
+        // (Mono cannot shell-open a URL there), the shell elsewhere.
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+          System.Diagnostics.Process.Start("xdg-open", linkLabel1.Text);
+        else
+          System.Diagnostics.Process.Start(linkLabel1.Text);
       }
 
    }
