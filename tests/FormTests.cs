@@ -91,6 +91,14 @@ namespace bp2.Tests
 				settings.ProjectName = "demo";
 				settings.ValidateChildren();
 				Assert.True(ok.Enabled);
+
+				// A click on Cancel while the emptied name has the focus closes the dialog.
+				settings.ProjectName = "";
+				settings.Controls.Find("projectName", true)[0].Focus();
+				Control cancel = settings.Controls.Find("btnCancel", true)[0];
+				foreach (int button in new[] { 0x201, 0x202 })
+					Private.Call(cancel, typeof(Control), "WndProc", Message.Create(cancel.Handle, button, (IntPtr)(button & 1), (IntPtr)0x50005));
+				Assert.Equal(DialogResult.Cancel, settings.DialogResult);
 			}
 		}
 	}

@@ -38,9 +38,9 @@ namespace bp2.Tests
 			return timer;
 		}
 
-		private static bool Type(TextBox box, string text)
+		private static bool Type(TextBox box, string text, int erase = 0)
 		{
-			box.AppendText(text);
+			box.Text = box.Text.Substring(0, box.Text.Length - erase) + text;
 			Private.Call(box, typeof(Control), "OnKeyPress", new KeyPressEventArgs('\r'));
 			return true;
 		}
@@ -105,6 +105,48 @@ namespace bp2.Tests
 				Assert.Contains(dir.Path + "/s0.bpp(3): print(\"Hi \"", form.debugBox.Text);
 				Assert.Equal("s0.bpp", page.Text);
 				Assert.Contains("Hi ", File.ReadAllText(dir.Path + "/s0.bpp"));
+
+				// Backspaces into the prompt leave an empty answer.
+				using (Every(() => !form.outputBox.ReadOnly && Type(form.outputBox, "", 3)))
+					Assert.True(form.RunProject());
+				Assert.Contains("\nNamHi \r\nmain returned 5.", form.outputBox.Text);
+				// Output that overflows the pane and is longer than half of it replaces what the pane holds.
+				string line = new string('x', form.outputBox.MaxLength = form.outputBox.Text.Length);
+				form.Project.VM.DefaultPrinter.DoPrint(line);
+				Assert.Equal(line, form.outputBox.Text);
+			}
+		}
+
+		/// <summary>
+		/// File > Exit while a run waits for input ends the run, then the program: under Mono the
+		/// window must outlast the run for Application.Run to return.
+		/// </summary>
+		[Fact]
+		public void ExitDuringARunEndsTheRunAndTheProgram()
+		{
+			using (TempDir dir = new TempDir())
+			{
+				string file = dir.Write("p.bpj", "B++ Project\n[Settings]\nName=demo\n[Sources]\ns.bpp\n[Modules]\n");
+				dir.Write("s.bpp", Main);
+				bool cancelled = false;
+				System.Threading.Thread ui = new System.Threading.Thread(() =>
+				{
+					MainForm form = new MainForm();
+					Timer start = new Timer();
+					start.Tick += (s, e) =>
+					{
+						start.Stop();
+						using (Every(() => !form.outputBox.ReadOnly && form.exitItem.PerformClickReturn()))
+							cancelled = form.OpenProject(file) && !form.RunProject();
+					};
+					start.Start();
+					Application.Run(form);
+				});
+				ui.IsBackground = true;
+				ui.SetApartmentState(System.Threading.ApartmentState.STA);
+				ui.Start();
+				Assert.True(ui.Join(20000));
+				Assert.True(cancelled);
 			}
 		}
 

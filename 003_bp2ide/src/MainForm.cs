@@ -59,6 +59,7 @@ namespace bp2ide
 		private bool _debugWaiting;
 		private bool _breakRequested;
 		private bool _stopRequested;
+		private bool _closeRequested;
 		private string _debugFile = "";
 		private int _debugLine;
 
@@ -555,6 +556,8 @@ namespace bp2ide
 				Console.WriteLine(MsgFormat("RunResult", _vm.IntResult));
 			else
 				Console.WriteLine(MsgFormat("RunEnded"));
+			if (_closeRequested)
+				Close();
 			return ok;
 		}
 
@@ -698,6 +701,22 @@ namespace bp2ide
 					e.Handled = true;
 				}
 			base.OnKeyDown(e);
+		}
+
+		/// <summary>
+		/// Under Mono, a window closed inside the Application.DoEvents of a run loses the message
+		/// that ends the program, so during a run the window is hidden, the run stopped, and the
+		/// window closed once the run has ended.
+		/// </summary>
+		protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+		{
+			if (_running)
+			{
+				e.Cancel = _closeRequested = true;
+				Hide();
+				StopRun();
+			}
+			base.OnClosing(e);
 		}
 
 		protected override void OnClosed(EventArgs e)

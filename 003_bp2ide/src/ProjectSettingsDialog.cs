@@ -162,6 +162,7 @@ namespace bp2ide
 			// btnCancel
 			// 
 			resources.ApplyResources(this.btnCancel, "btnCancel");
+			this.btnCancel.CausesValidation = false;
 			this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.btnCancel.Name = "btnCancel";
 			this.toolTip1.SetToolTip(this.btnCancel, resources.GetString("btnCancel.ToolTip"));

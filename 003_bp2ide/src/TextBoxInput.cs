@@ -28,13 +28,13 @@ namespace bp2ide {
 			this._textBox.KeyPress += cb;
 			bool ro = _textBox.ReadOnly;
 			_textBox.ReadOnly = false;
-			while (_lastChar != '\r') {
+			while (_lastChar != '\r' && !_textBox.IsDisposed && _textBox.FindForm().Visible) {
 				Thread.Sleep(50);
 				Application.DoEvents();
 			}
 			this._textBox.KeyPress -= cb;
 			_textBox.ReadOnly = ro;
-			string txt = (this._textBox.Text.Substring(_startPos)).Replace("\r", "");
+			string txt = (this._textBox.Text.Substring(Math.Min(_startPos, this._textBox.Text.Length))).Replace("\r", "");
 			if (txt.EndsWith("\n")) {
 				return txt.Substring(0, txt.Length - 1);
 			}
@@ -51,7 +51,7 @@ namespace bp2ide {
 			this._textBox.KeyPress += cb;
 			bool ro = _textBox.ReadOnly;
 			_textBox.ReadOnly = false;
-			while (_lastChar == '\0') {
+			while (_lastChar == '\0' && !_textBox.IsDisposed && _textBox.FindForm().Visible) {
 				Thread.Sleep(50);
 				Application.DoEvents();
 			}

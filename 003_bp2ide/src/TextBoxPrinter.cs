@@ -19,7 +19,7 @@ namespace bp2ide {
 			if (_textBox.IsDisposed)
 				return;
 			if (_textBox.Text.Length + txt.Length > _textBox.MaxLength) {
-				_textBox.Text = _textBox.Text.Substring(2*txt.Length);
+				_textBox.Text = _textBox.Text.Substring(System.Math.Min(2*txt.Length, _textBox.Text.Length));
 			}
 			_textBox.AppendText(txt.Replace("\r\n", "\n").Replace("\n", "\r\n"));
 			_textBox.ScrollToCaret();
