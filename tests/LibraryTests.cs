@@ -58,6 +58,9 @@ namespace bp2.Tests
 				Assert.Contains("Name=renamed\r\nOutDir=out\r\n", saved);
 				Assert.Contains("[Sources]\r\nsrc dir/a.bpp\r\n[Modules]\r\nlib/x y.mod\r\n", saved);
 				Assert.Equal("renamed", Load(file, null).Name);
+				// Names that look escaped are kept as they are.
+				string escaped = dir.Write("a%41/p.bpj", "B++ Project\n[Sources]\nb%20c.bpp\n");
+				Assert.Equal(dir.Path + "/a%41/b%20c.bpp", ((Bp2Doc)Load(escaped, null).Sources[0]).Location);
 			}
 		}
 

@@ -170,8 +170,8 @@ namespace bp2builder
 			if (fpath.Length == 0)		return fpath;
 			try
 			{
-				Uri relpath = new Uri(Path.Combine(LocPath, fpath));
-				return Path.GetFullPath( Uri.UnescapeDataString(relpath.AbsolutePath) );
+				Uri relpath = new Uri(Path.Combine(LocPath, fpath.Replace('\\', '/')));
+				return Path.GetFullPath( relpath.OriginalString );
 			}
 			catch (System.Exception )
 			{
@@ -438,8 +438,8 @@ namespace bp2builder
 						if ((o as Bp2Doc).Changed)
 							return true;
 					}
-				if (_sources != null)
-					foreach (object o in _sources)
+				if (_modules != null)
+					foreach (object o in _modules)
 					{
 						if ((o as Bp2Doc).Changed)
 							return true;

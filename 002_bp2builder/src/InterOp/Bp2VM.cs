@@ -181,11 +181,11 @@ namespace bp2builder.InterOp
 			}
 			catch (AccessViolationException ex)
 			{
-				ErrorPrinter.DoPrint(ex.Message);
+				ErrorPrinter?.DoPrint(ex.Message);
 			}
 			catch (Exception ex)
 			{
-				ErrorPrinter.DoPrint(ex.Message);
+				ErrorPrinter?.DoPrint(ex.Message);
 			}
 
 			return false;
