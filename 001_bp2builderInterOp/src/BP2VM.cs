@@ -187,11 +187,11 @@ namespace bp2builder.InterOp
 			}
 			catch (System.AccessViolationException e)
 			{
-				ErrorPrinter.DoPrint(e.Message);
+				ErrorPrinter?.DoPrint(e.Message);
 			}
 			catch (System.Exception e)
 			{
-				ErrorPrinter.DoPrint(e.Message);
+				ErrorPrinter?.DoPrint(e.Message);
 			}
 
 			return false;
