@@ -718,12 +718,6 @@ namespace bp2ide
 			}
 			base.OnClosing(e);
 		}
-
-		protected override void OnClosed(EventArgs e)
-		{
-			StopRun();
-			base.OnClosed(e);
-		}
 		#endregion private parts
 
 		#region menu handlers
