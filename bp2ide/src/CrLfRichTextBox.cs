@@ -7,17 +7,16 @@ using System.Windows.Forms;
 
 namespace bp2ide
 {
-	public class CrCfRichTextBox : RichTextBox
+	public class CrLfRichTextBox : RichTextBox
 	{
-		public CrCfRichTextBox()
+		public CrLfRichTextBox()
 		{
 		}
 
       public override string Text
       {
 	   get {
-            string x = base.Text;
-            return x.Replace("\n","\r\n");
+            return base.Text.Replace("\n","\r\n");
          }
       }
    }
