@@ -44,9 +44,9 @@ namespace bp2builder.InterOp
 		#endregion
 
 		#region DllImports
-		[DllImport("bpplib.dll", EntryPoint = "Bpp_CreateCallbackInput")]
+		[DllImport(dllname, EntryPoint = "Bpp_CreateCallbackInput")]
 		private static extern IntPtr BppCreateCallbackInput(InputCharDelegate cc, InputStringDelegate cs);
-		[DllImport("bpplib.dll", EntryPoint = "Bpp_ReleaseInput")]
+		[DllImport(dllname, EntryPoint = "Bpp_ReleaseInput")]
 		private static extern bool BppReleaseInput(IntPtr pInput);
 		#endregion DllImports
 
@@ -81,17 +81,17 @@ namespace bp2builder.InterOp
 {
 	public abstract class Bp2Printer
 	{
-		#region public delegages
+		#region public delegates
 		public delegate void PrintDelegate(IntPtr pcszValue);
-		#endregion public delegages
+		#endregion public delegates
 		#region abstract parts
 		public abstract void DoPrint(string txt);
 
 		#endregion abstract parts
 		#region DllImports
-		[DllImport("bpplib.dll", EntryPoint = "Bpp_CreateCallbackPrinter")]
+		[DllImport(dllname, EntryPoint = "Bpp_CreateCallbackPrinter")]
 		private static extern IntPtr BppCreateCallbackPrinter(PrintDelegate cb);
-		[DllImport("bpplib.dll", EntryPoint = "Bpp_ReleasePrinter")]
+		[DllImport(dllname, EntryPoint = "Bpp_ReleasePrinter")]
 		private static extern bool BppReleasePrinter(IntPtr pPrinter);
 
 		#endregion DllImports

@@ -6,13 +6,13 @@ namespace bp2builder.InterOp
 {
 	public class Bp2VM
 	{
-		#region bpplivb.dll import
+		#region bpplib.dll import
 
 		const string dllname = "bpplib.dll";					// this name doesn't include path, so bpplib.dll need to be at the folder which is referenced by PATH environment variable, or the executable file location
 
 		#region version
 
-		[DllImport("bpplib.dll", EntryPoint = "Bpp_GetVersion")]
+		[DllImport(dllname, EntryPoint = "Bpp_GetVersion")]
 		public static extern int GetBppVersion();
 
 		#endregion
