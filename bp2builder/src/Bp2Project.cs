@@ -113,10 +113,9 @@ namespace bp2builder
 		private string collectDocListItems(System.Collections.IList lst)
 		{
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
-			System.Collections.IEnumerable enumfiles = lst;
-			if (enumfiles != null)
+			if (lst != null)
 			{
-				System.Collections.IEnumerator enums = enumfiles.GetEnumerator();
+				System.Collections.IEnumerator enums = lst.GetEnumerator();
 				while (enums.MoveNext())
 				{
 					Bp2Doc s = enums.Current as Bp2Doc;
